@@ -46,6 +46,7 @@ namespace FWUpdater
             cFlag = false;
             uFlag = false;
             u_result = -1;
+            new Application();
             pWindow = new ProgramWindow();
             pWindow.ShowDialog();
         }

@@ -213,6 +213,10 @@ namespace FWUpdater
                 // throw.
                 TxtGadgetName.Text = InfoTitle.Replace("{0}", _ACModelName);
                 InfoBGD_Content.Text = "Install the latest firmware update for the " + _ACDeviceName + " to support ROG Omni Receiver. Please ensure to follow the instructions below:";
+                InfoBGD_Content_1.Text = MultiLang.getInstance().GetLanguageString(culture.Name.ToLower(), "Connect only one device to this computer.");
+                InfoBGD_Content_2.Text = MultiLang.getInstance().GetLanguageString(culture.Name.ToLower(), "Plug in only one receiver.");
+                InfoBGD_Content_3.Text = MultiLang.getInstance().GetLanguageString(culture.Name.ToLower(), "Do not launch other device software during the update.");
+                InfoBGD_Content_4.Text = MultiLang.getInstance().GetLanguageString(culture.Name.ToLower(), "Do not remove the device or the receiver during the update.");
                 InfoBGD_Status.Text = "";
                 InfoBGD_BtnClose.Content = MultiLang.getInstance().GetLanguageString(culture.Name.ToLower(), "Cancel");
                 InfoBGD_BtnStart.Content = MultiLang.getInstance().GetLanguageString(culture.Name.ToLower(), "Update");
@@ -450,6 +454,17 @@ namespace FWUpdater
 
         private void WriteRegACLiteFlag(int iValue)
         {
+            try
+            {
+                using (Microsoft.Win32.RegistryKey key = Microsoft.Win32.Registry.LocalMachine.CreateSubKey(_ACLiteRegKey))
+                {
+                    key.SetValue(_ACLiteRegName, iValue, Microsoft.Win32.RegistryValueKind.DWord);
+                }
+            }
+            catch (System.Exception)
+            {
+                OutputDebugString("[FwUpdate][error] WriteRegACLiteFlag() ");
+            }
         }
         public void CheckDeviceReady()
         {
