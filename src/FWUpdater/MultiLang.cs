@@ -49,7 +49,8 @@ namespace FWUpdater
             {
                 case "zh-tw":
                 case "zh-cht":
-                case "zh-sg":
+                case "zh-hk":
+                case "zh-mo":
                     strLan1 = "Traditional Chinese";
                     temp = new StringBuilder(512);
                     // The original string is the default, so a missing file or key yields the
@@ -57,8 +58,8 @@ namespace FWUpdater
                     // buffer.
                     GetPrivateProfileString(strLan1, strOriginalString, strOriginalString, temp, 512, System.IO.Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) + "\\MultiLang\\" + strLan1 + ".ini");
                     break;
-                case "zh-hk":
-                case "zh-mo":
+                case "zh-cn":
+                case "zh-sg":
                 case "zh-chs":
                     strLan1 = "Simplified Chinese";
                     temp = new StringBuilder(512);

@@ -91,14 +91,14 @@ namespace FWUpdater
                     OutputDebugString("[FwUpdate] Install file (" + ItemPath + ") = " + temp_strInstallFilePath.ToString());
                     OutputDebugString("[FwUpdate] Install file (" + ItemName + ") = " + temp_strInstallFileName.ToString());
                     OutputDebugString("[FwUpdate] Install file (" + ItemParam + ") = " + temp_strParam.ToString());
-                    // Item_Path is taken relative to the exe folder for the file name. The working
-                    // directory gets the raw Item_Path value.
+                    // Item_Path is taken relative to the exe folder, for the file name and the
+                    // working directory alike.
                     strAppPath = szCurrentPath + "\\" + temp_strInstallFilePath.ToString() + "\\" + temp_strInstallFileName.ToString();
                     OutputDebugString("[FwUpdate] Install file (" + i + ") = " + strAppPath.ToString());
                     if (System.IO.Directory.Exists(szCurrentPath))
                     {
                         m_Process = new Process();
-                        m_Process.StartInfo.WorkingDirectory = temp_strInstallFilePath.ToString();
+                        m_Process.StartInfo.WorkingDirectory = szCurrentPath + "\\" + temp_strInstallFilePath.ToString();
                         m_Process.StartInfo.FileName = strAppPath;
                         m_Process.StartInfo.Arguments = temp_strParam.ToString();
                         if (iShowConsole == 0)
@@ -108,10 +108,15 @@ namespace FWUpdater
                         m_Process.Start();
                         m_Process.WaitForExit();
                          int result = m_Process.ExitCode;
+                        m_Process.Dispose();
                         // Only exit codes 1 to 14 count as failures. Zero, negative codes and
                         // codes above 14 are treated as success.
                         if (result > 0 && result <= 14)
                         {
+                            OutputDebugString("[FwUpdate][Error] idx:" + i.ToString() + " code:" + result.ToString() + "retry:" + Retry.ToString() + "\n");
+                            // The key is the index of the failed package, and a later failure of
+                            // the same index overwrites it.
+                            WritePrivateProfileString("Error", i.ToString(), result.ToString(), strPath);
                             // A failure of package 1 triggers a device re-check. If the device now
                             // reports state 2, the next pass skips to package 2.
                             if(i==1)
@@ -124,10 +129,6 @@ namespace FWUpdater
                                     i = 1;
                                 }
                             }
-                            OutputDebugString("[FwUpdate][Error] idx:" + i.ToString() + " code:" + result.ToString() + "retry:" + Retry.ToString() + "\n");
-                            // The key is the index after any re-check adjustment, and a later
-                            // failure of the same index overwrites it.
-                            WritePrivateProfileString("Error", i.ToString(), result.ToString(), strPath);
                             Retry--;
                             RetryFlag = true;
                         }
