@@ -94,7 +94,7 @@ namespace FWUpdater
                     // Item_Path is taken relative to the exe folder, for the file name and the
                     // working directory alike.
                     strAppPath = szCurrentPath + "\\" + temp_strInstallFilePath.ToString() + "\\" + temp_strInstallFileName.ToString();
-                    OutputDebugString("[FwUpdate] Install file (" + i + ") = " + strAppPath.ToString());
+                    OutputDebugString("[FwUpdate] Install file (" + i + ") = " + strAppPath);
                     if (System.IO.Directory.Exists(szCurrentPath))
                     {
                         m_Process = new Process();
@@ -153,7 +153,7 @@ namespace FWUpdater
             }
           
             }
-            catch (Exception e)
+            catch (Exception)
             {
                 // Any exception marks the update as finished with an error. u_result keeps its
                 // earlier value.

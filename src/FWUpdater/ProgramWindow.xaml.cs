@@ -237,11 +237,10 @@ namespace FWUpdater
                 InstallingBGD_Content.Text = MultiLang.getInstance().GetLanguageString(culture.Name.ToLower(), "Updating") + "...";
 
                 SuccessBGD_Status.Text = MultiLang.getInstance().GetLanguageString(culture.Name.ToLower(), "Update Completed");
-                SuccessBGD_Content.Text = MultiLang.getInstance().GetLanguageString(culture.Name.ToLower(), "Get ready for high-speed connections to multiple supported devices with only one wireless receiver."); ;
+                SuccessBGD_Content.Text = MultiLang.getInstance().GetLanguageString(culture.Name.ToLower(), "Get ready for high-speed connections to multiple supported devices with only one wireless receiver.");
                 SuccessBGD_BtnClose.Content = MultiLang.getInstance().GetLanguageString(culture.Name.ToLower(), "Close");
                 
                 ErrorBGD_Status.Text = MultiLang.getInstance().GetLanguageString(culture.Name.ToLower(), "Update Failed");
-                StringBuilder US_language = new StringBuilder(512);
                 ErrorBGD_Content.Text = MultiLang.getInstance().GetLanguageString(culture.Name.ToLower(), "Update failed. Please try again and DO NOT Launch Armoury Crate or remove the device during update.");
                 ErrorBGD_BtnClose.Content = MultiLang.getInstance().GetLanguageString(culture.Name.ToLower(), "OK");
             }
@@ -439,11 +438,7 @@ namespace FWUpdater
         {
             try
             {
-                ProcessStartInfo info = new ProcessStartInfo();
-                info.WindowStyle = ProcessWindowStyle.Hidden;
-                
-                // "/r /t 0" restarts the machine immediately. The ProcessStartInfo built above is
-                // not passed here, so the console window style set on it has no effect.
+                // "/r /t 0" restarts the machine immediately.
                 Process.Start("shutdown", "/r /t 0");
             }
             catch (Exception ex)
@@ -482,7 +477,6 @@ namespace FWUpdater
             m_CheckDeviceConnect = (CheckDeviceConnectDelegate)Marshal.GetDelegateForFunctionPointer(zAddr, typeof(CheckDeviceConnectDelegate));
             string inifile;
             inifile = FilePath + "\\Config.ini";
-            FilePath = Path.GetDirectoryName(System.Reflection.Assembly.GetEntryAssembly().Location);
 
             System.Text.StringBuilder temp1 = new System.Text.StringBuilder(256);
             System.Text.StringBuilder temp2 = new System.Text.StringBuilder(256);
