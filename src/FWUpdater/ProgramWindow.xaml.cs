@@ -183,14 +183,14 @@ namespace FWUpdater
             // GetPrivateProfileString writes into the builder up to the given size in characters.
             // This is why every buffer passed with 256 is allocated with capacity 256.
             GetPrivateProfileString("Device", "Version", "1.0.0.0", Ver, 256, inifile);
-            System.Text.StringBuilder temp_1 = new System.Text.StringBuilder(256);
+            System.Text.StringBuilder DisplayName = new System.Text.StringBuilder(256);
             // An empty default means a missing key leaves the display and device names empty
             // instead of keeping the initial field values.
-            GetPrivateProfileString("Device", "DisplayName", "", temp_1, 256, inifile);
-            _ACModelName = temp_1.ToString();
-            System.Text.StringBuilder temp_2 = new System.Text.StringBuilder(256);
-            GetPrivateProfileString("Device", "DeviceName", "", temp_2, 256, inifile);
-            _ACDeviceName = temp_2.ToString();
+            GetPrivateProfileString("Device", "DisplayName", "", DisplayName, 256, inifile);
+            _ACModelName = DisplayName.ToString();
+            System.Text.StringBuilder DeviceName = new System.Text.StringBuilder(256);
+            GetPrivateProfileString("Device", "DeviceName", "", DeviceName, 256, inifile);
+            _ACDeviceName = DeviceName.ToString();
 
             // A null key deletes the whole Error section, so no error entries from an earlier run
             // remain.
@@ -502,8 +502,8 @@ namespace FWUpdater
                 // count at 0 and the device not found.
                 for (int i = 1; i <= iPidCount; i++)
                 {
-                    String iCheckPid = "Pid_" + i;
-                    GetPrivateProfileString("Check_Device", iCheckPid, "NULL", temp2, 256, inifile);
+                    String strPidKey = "Pid_" + i;
+                    GetPrivateProfileString("Check_Device", strPidKey, "NULL", temp2, 256, inifile);
                     int iPid = Int32.Parse(temp2.ToString());
                     iMouse_Count = iMouse_Count + m_CheckDeviceConnect(iPid, iMode);
                     OutputDebugString("[FwUpdate]CheckDeviceReady --------iMouse_Count : " + iMouse_Count.ToString());
@@ -523,8 +523,8 @@ namespace FWUpdater
                 iPidCount = Int32.Parse(temp1.ToString());
                 for (int i = 1; i <= iPidCount; i++)
                 {
-                    String iCheckPid = "Pid_" + i;
-                    GetPrivateProfileString("Check_Old", iCheckPid, "NULL", temp2, 256, inifile);
+                    String strPidKey = "Pid_" + i;
+                    GetPrivateProfileString("Check_Old", strPidKey, "NULL", temp2, 256, inifile);
                     int iPid = Int32.Parse(temp2.ToString());
                     iDG_Old_Count = iDG_Old_Count + m_CheckDeviceConnect(iPid, iMode);
                     OutputDebugString("[FwUpdate]CheckDeviceReady --------iDG_Old_Count : " + iDG_Old_Count.ToString());
@@ -547,8 +547,8 @@ namespace FWUpdater
                 iPidCount = Int32.Parse(temp1.ToString());
                 for (int i = 1; i <= iPidCount; i++)
                 {
-                    String iCheckPid = "Pid_" + i;
-                    GetPrivateProfileString("Check_New", iCheckPid, "NULL", temp2, 256, inifile);
+                    String strPidKey = "Pid_" + i;
+                    GetPrivateProfileString("Check_New", strPidKey, "NULL", temp2, 256, inifile);
                     int iPid = Int32.Parse(temp2.ToString());
                     iDG_New_Count = iDG_New_Count + m_CheckDeviceConnect(iPid, iMode);
                     OutputDebugString("[FwUpdate]CheckDeviceReady --------iDG_New_Count : " + iDG_New_Count.ToString());
